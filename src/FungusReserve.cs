@@ -903,115 +903,11 @@ namespace SimpleTeleportFix
         private static IEnumerator CreateViaHost(Character owner, int actor, List<PhotonView> list)
         {
             // Every early yield break still runs the finally block, so Syncing is always cleared.
-            // The owner must be idle: holding an item, climbing, being carried or warping ends the
-            // attempt, after RefillFor has already started the cooldown.
             try
             {
-                string prefab = WarpFungus.PrefabName;
-                int fungusId = WarpFungus.FungusItemId;
-                if (string.IsNullOrEmpty(prefab) || fungusId <= 0) yield break;
-
-                var data = owner.data;
-                if (data == null) yield break;
-                // 手里有东西/在爬/被扛/正在传送时不插手
-                if (data.currentItem != null || data.isClimbingAnything || data.isCarried || owner.warping)
-                    yield break;
-
-                CharacterItems items = null;
-                try
-                {
-                    items = Traverse.Create(owner).Field("refs").Field("items").GetValue<CharacterItems>();
-                }
-                catch (Exception ex)
-                {
-                    Plugin.Log?.LogWarning($"[stfix] 备用菇委托：读 CharacterItems 失败: {ex.Message}");
-                }
-                if (items == null) yield break;
-
-                // previous is always null here because currentItem was checked above, so
-                // previousId is -1 and only decides which log level the failure branch uses.
-                Item previous = data.currentItem;
-                int previousId = previous != null ? previous.itemID : -1;
-                // SpawnItemInHand is called by name through Traverse. The loop below polls each
-                // frame, for up to 2 seconds of frame time, until the held item carries the
-                // mushroom id.
-                Traverse.Create(items).Method("SpawnItemInHand", new object[] { prefab }).GetValue();
-
-                // 等菇出现在手里（最多 2s）
-                float waited = 0f;
-                Item held = null;
-                while (waited < 2f)
-                {
-                    waited += Time.deltaTime;
-                    held = owner.data?.currentItem;
-                    if (held != null && held.itemID == fungusId) break;
-                    yield return null;
-                }
-
-                if (held == null || held.itemID != fungusId)
-                {
-                    int gotId = held != null ? held.itemID : -1;
-                    if (gotId != previousId)
-                        Plugin.Log?.LogWarning($"[stfix] 备用菇委托：手里冒出来的是别的东西（id={gotId}），放弃本轮。");
-                    else
-                        Plugin.Log?.LogDebug("[stfix] 备用菇委托：目标没接住，跳过本轮。");
-                    yield break;
-                }
-
-                // 255 is treated as no slot found: WarpFungus.FindReserveSlot is asked first, then
-                // the currently selected slot is used if one exists.
-                byte slot = WarpFungus.FindReserveSlot(owner, prefab);
-                if (slot == 255)
-                {
-                    try
-                    {
-                        Optionable<byte> selected = items.currentSelectedSlot;
-                        if (selected.IsSome) slot = selected.Value;
-                    }
-                    catch { }
-                }
-                if (slot == 255)
-                {
-                    Plugin.Log?.LogWarning("[stfix] 备用菇委托：找不到菅位，放弃本轮。");
-                    yield break;
-                }
-
-                ItemInstanceData instanceData = held.data;
-                if (instanceData == null)
-                {
-                    Plugin.Log?.LogWarning("[stfix] 备用菇委托：曲迁菇缺少 ItemInstanceData，放弃本轮。");
-                    yield break;
-                }
-
-                // 丢到隐藏点，之后按快照找出新出现的菇
-                HashSet<int> knownViews = WarpFungus.SnapshotFungusViews();
-                // The set of mushroom views taken just before the drop lets FindFreshFungus pick
-                // out the copy that appears afterwards. DropItemRpc goes to everyone with HidePos
-                // as the position, so the copy lands at the hidden point.
-                items.photonView.RPC("DropItemRpc", RpcTarget.All,
-                    new object[] { 0f, slot, HidePos, Vector3.zero, held.transform.rotation, instanceData, false });
-
                 PhotonView fresh = null;
-                float searched = 0f;
-                // The search is capped at RefillInterval seconds of frame time; if no new mushroom
-                // shows up in that time, the round is abandoned.
-                while (searched < RefillInterval)
-                {
-                    Item found = WarpFungus.FindFreshFungus(knownViews, owner);
-                    if (found != null && found.photonView != null)
-                    {
-                        fresh = found.photonView;
-                        break;
-                    }
-                    searched += Time.deltaTime;
-                    yield return null;
-                }
-
-                if (fresh == null)
-                {
-                    Plugin.Log?.LogWarning("[stfix] 备用菇委托：新菇没有同步过来，放弃本轮。");
-                    yield break;
-                }
+                yield return SpawnAndDrop(owner, HidePos, pv => fresh = pv);
+                if (fresh == null) yield break;
 
                 // Applies the same marks as CreateOne, frozen at HidePos for everyone with the
                 // owner as thrower, so DiscoverExisting on any client can attribute the copy to
@@ -1036,6 +932,120 @@ namespace SimpleTeleportFix
             {
                 Syncing.Remove(actor);
             }
+        }
+
+        /// <summary>本机让 owner 手里生成一个曲迁菇，丢到 dropAt，找到同步过来的新菇后交给 onFound。
+        /// 备用菇（丢到隐藏点）和现场曲迁菇（丢到落点上方，见 WarpFungus.Cast）共用。</summary>
+        internal static IEnumerator SpawnAndDrop(Character owner, Vector3 dropAt, Action<PhotonView> onFound)
+        {
+            // The owner must be idle: holding an item, climbing, being carried or warping ends the
+            // attempt, after RefillFor has already started the cooldown.
+            string prefab = WarpFungus.PrefabName;
+            int fungusId = WarpFungus.FungusItemId;
+            if (string.IsNullOrEmpty(prefab) || fungusId <= 0) yield break;
+
+            var data = owner.data;
+            if (data == null) yield break;
+            // 手里有东西/在爬/被扛/正在传送时不插手
+            if (data.currentItem != null || data.isClimbingAnything || data.isCarried || owner.warping)
+                yield break;
+
+            CharacterItems items = null;
+            try
+            {
+                items = Traverse.Create(owner).Field("refs").Field("items").GetValue<CharacterItems>();
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log?.LogWarning($"[stfix] 备用菇委托：读 CharacterItems 失败: {ex.Message}");
+            }
+            if (items == null) yield break;
+
+            // previous is always null here because currentItem was checked above, so
+            // previousId is -1 and only decides which log level the failure branch uses.
+            Item previous = data.currentItem;
+            int previousId = previous != null ? previous.itemID : -1;
+            // SpawnItemInHand is called by name through Traverse. The loop below polls each
+            // frame, for up to 2 seconds of frame time, until the held item carries the
+            // mushroom id.
+            Traverse.Create(items).Method("SpawnItemInHand", new object[] { prefab }).GetValue();
+
+            // 等菇出现在手里（最多 2s）
+            float waited = 0f;
+            Item held = null;
+            while (waited < 2f)
+            {
+                waited += Time.deltaTime;
+                held = owner.data?.currentItem;
+                if (held != null && held.itemID == fungusId) break;
+                yield return null;
+            }
+
+            if (held == null || held.itemID != fungusId)
+            {
+                int gotId = held != null ? held.itemID : -1;
+                if (gotId != previousId)
+                    Plugin.Log?.LogWarning($"[stfix] 备用菇委托：手里冒出来的是别的东西（id={gotId}），放弃本轮。");
+                else
+                    Plugin.Log?.LogDebug("[stfix] 备用菇委托：目标没接住，跳过本轮。");
+                yield break;
+            }
+
+            // 255 is treated as no slot found: WarpFungus.FindReserveSlot is asked first, then
+            // the currently selected slot is used if one exists.
+            byte slot = WarpFungus.FindReserveSlot(owner, prefab);
+            if (slot == 255)
+            {
+                try
+                {
+                    Optionable<byte> selected = items.currentSelectedSlot;
+                    if (selected.IsSome) slot = selected.Value;
+                }
+                catch { }
+            }
+            if (slot == 255)
+            {
+                Plugin.Log?.LogWarning("[stfix] 备用菇委托：找不到菅位，放弃本轮。");
+                yield break;
+            }
+
+            ItemInstanceData instanceData = held.data;
+            if (instanceData == null)
+            {
+                Plugin.Log?.LogWarning("[stfix] 备用菇委托：曲迁菇缺少 ItemInstanceData，放弃本轮。");
+                yield break;
+            }
+
+            // 丢到 dropAt（备用菇是隐藏点），之后按快照找出新出现的菇
+            HashSet<int> knownViews = WarpFungus.SnapshotFungusViews();
+            // The set of mushroom views taken just before the drop lets FindFreshFungus pick
+            // out the copy that appears afterwards. DropItemRpc goes to everyone with dropAt
+            // as the position, so the copy lands there (the hidden point for a reserve).
+            items.photonView.RPC("DropItemRpc", RpcTarget.All,
+                new object[] { 0f, slot, dropAt, Vector3.zero, held.transform.rotation, instanceData, false });
+
+            PhotonView fresh = null;
+            float searched = 0f;
+            // The search is capped at RefillInterval seconds of frame time; if no new mushroom
+            // shows up in that time, the round is abandoned.
+            while (searched < RefillInterval)
+            {
+                Item found = WarpFungus.FindFreshFungus(knownViews, owner);
+                if (found != null && found.photonView != null)
+                {
+                    fresh = found.photonView;
+                    break;
+                }
+                searched += Time.deltaTime;
+                yield return null;
+            }
+
+            if (fresh == null)
+            {
+                Plugin.Log?.LogWarning("[stfix] 备用菇委托：新菇没有同步过来，放弃本轮。");
+                yield break;
+            }
+            onFound(fresh);
         }
 
         /// <summary>

@@ -52,6 +52,10 @@ namespace SimpleTeleportFix
         internal static ConfigEntry<float> FungusTimeout;
         internal static ConfigEntry<bool> Verbose;
         internal static ConfigEntry<bool> UseHostRelay;
+        internal static ConfigEntry<float> RiskyDelay;
+        internal static ConfigEntry<float> PassOutRisk;
+        internal static ConfigEntry<float> CampfireRadius;
+        internal static ConfigEntry<bool> TriggerOnly;
 
         private string _lastRoomName;
         private int _lastMasterActor;
@@ -113,6 +117,8 @@ namespace SimpleTeleportFix
                 // and every teleport request goes to a player that cannot run it.
                 bool masterChanged = masterActor > 0 && masterActor != _lastMasterActor;
                 if (masterChanged) _lastMasterActor = masterActor;
+                if (masterChanged) FungusReserve.ClearAll();
+                if (roomChanged) FungusReserve.ResetDynamicDelay();
 
                 if (roomChanged || masterChanged)
                 {
@@ -138,6 +144,14 @@ namespace SimpleTeleportFix
                 "输出 [stfix] 诊断日志。");
             UseHostRelay = Config.Bind("Teleport", "UseHostRelay", true,
                 "房主也装了本模组时，让房客把传送请求发给房主代执行（无延迟、不借曲迁菇）；房主没装则 0.6 秒后自动回退到曲迁菇。");
+            RiskyDelay = Config.Bind("Reserve", "RiskyDelay", 1.0f,
+                "状态达到临界（PassOutRisk）后等多少秒、且手里空着时，提前补备用菇。补菇失败时本房间会自动再提前 0.5 秒。");
+            PassOutRisk = Config.Bind("Reserve", "PassOutRisk", 0.9f,
+                "状态总和达到这个值（1 = 即将昏倒）就开始提前补备用菇的计时；0 或更小关闭此功能。");
+            CampfireRadius = Config.Bind("Reserve", "CampfireRadius", 10.0f,
+                "玩家走进离篝火多少米以内时补备用菇。");
+            TriggerOnly = Config.Bind("Reserve", "TriggerOnly", true,
+                "只在触发条件（加入、换场景、进篝火范围、复活、苏醒、状态临界）出现时补备用菇；关掉则每轮维护都给所有人补（测试用的纯轮询）。");
 
             // Migrate the old default 0.3 to 3.0.
             if (Mathf.Approximately(FungusSpawnHeight.Value, 0.3f))
@@ -154,6 +168,8 @@ namespace SimpleTeleportFix
             // Must register so OnEvent is invoked. We unregister in OnDestroy.
             try { PhotonNetwork.AddCallbackTarget(this); }
             catch (Exception e) { Log.LogWarning("注册 Photon 事件回调失败，房主代执行通道不可用: " + e.Message); }
+
+            StartCoroutine(FungusReserve.Maintain());
 
             bool hostPresent = AccessTools.TypeByName("SimpleTeleport.TeleportService") != null;
             Log.LogInfo(
