@@ -33,14 +33,18 @@ namespace Tests
         public void Handshake_NoPongWithinTwoSeconds_FallsBack_LeavingResets_HostIsPresent()
         {
             Start();
-            Run(1.9f);
+            Run(0.1f);
+            PhotonNetwork.Deliver(3, HostRelay.PingCode, new object[0]);
+            Run(1.8f);
             Assert.DoesNotContain("判定它没装本模组", Log);
             Run(0.2f);
             Assert.Contains("判定它没装本模组", Log);
             Assert.False(HostRelay.Available);
 
             PhotonNetwork.LeaveRoom();
-            PhotonNetwork.JoinRoom("room", 2, 2);
+            Run(0.1f);
+            Assert.False(HostRelay.IsModded(3));
+            PhotonNetwork.JoinRoom("room 2", 2, 2);
             Run(0.1f);
             Assert.True(HostRelay.Available);
             Assert.Single(Sent(HostRelay.PingCode));
@@ -50,6 +54,7 @@ namespace Tests
         public void Ping_IsAnsweredToTheAsker_PongsMarkModdedTeammates()
         {
             Start();
+            Run(0.1f);
             PhotonNetwork.Deliver(3, HostRelay.PingCode, new object[0]);
 
             var pong = Assert.Single(Sent(HostRelay.PongCode));
@@ -129,6 +134,7 @@ namespace Tests
         public void ModdedTeammate_IsPulledToUs_AndWarpsItself_NotWhenDead()
         {
             Start();
+            Run(0.1f);
             PhotonNetwork.Deliver(3, HostRelay.PingCode, new object[0]);
 
             Teleport(Mate, Me);
