@@ -4,7 +4,8 @@
  * edges such as a join, scene change, campfire entry, revive, wake-up or a rising status sum. Each
  * edge marks an actor in WantRefill, after which Maintain calls RefillFor for each marked actor
  * and then prunes actors who have left. The master spawns reserves with InstantiateItemRoom; other
- * clients spawn one in hand and drop it at the hidden point through CreateViaHost. TryCast takes a
+ * clients spawn one in their own player's hand and drop it at the hidden point through CreateViaHost,
+ * and only claim other players' reserves. TryCast takes a
  * reserve out of Pool and hovers it above the landing point; ReleaseRoutine drops it, and
  * ReapAfterTimeout later returns it or disposes of it.
  */
@@ -617,8 +618,9 @@ namespace SimpleTeleportFix
         /// <summary>为 actor 补一个备用菇（储备上限 ReservePerPlayer）。先认领既有菇再补缺口。</summary>
         private static bool RefillFor(Character owner, int actor)
         {
-            // Returns true when the list is already full or a spawn was started, and false
+            // Returns true when the list is already full or the master spawned one, and false
             // otherwise; Maintain keeps the actor in WantRefill on false and unmarks it on true.
+            // A guest's own refill is unmarked by CreateViaHost once the mushroom is in the list.
             // Each call adds at most one mushroom, so one mark adds one mushroom unless the list
             // is already full.
             if (!Pool.TryGetValue(actor, out var list))
@@ -647,7 +649,8 @@ namespace SimpleTeleportFix
             // 房主直接生成 + 冻结；客人环境下 InstantiateItemRoom 会命中 Photon 的本地旁路
             // （不发网络事件），所以客人只能走委托路径。
             //
-            // 锁存（进 WantRefill）只在本次确实补了菇时才清（下面两个 true 分支）。
+            // 锁存（进 WantRefill）只在本次确实补了菇时才清（下面房主的 true 分支；客人由 CreateViaHost 补成后清）。
+            // 客人只能用本机角色的背包补菇，别人的备用菇由他们自己补，这里只认领。
             // 三个返回 false 的情形 —— 正在同步 / 本机不在房间 / 补菇被节流 —— 锁存都要保留，
             // 否则会在"备用菇已冻结"但"曲迁菇还没补回来"的窗口里解锁。
             bool issued = false;
@@ -666,16 +669,15 @@ namespace SimpleTeleportFix
                             + $"补齐 {list.Count}/{ReservePerPlayer}  viewId={pv.ViewID}");
                 }
             }
-            else if (!Syncing.Contains(actor))
+            else if (owner.IsLocal && !Syncing.Contains(actor))
             {
                 // Syncing stops a second CreateViaHost from starting for the same actor while one
                 // is still running, and the coroutine clears it in its finally block. issued
-                // becomes true as soon as the coroutine starts, before any mushroom exists.
+                // stays false, so a failed attempt keeps the mark and is tried again.
                 Syncing.Add(actor);
                 if (Plugin.Instance != null)
                 {
                     Plugin.Instance.StartCoroutine(CreateViaHost(owner, actor, list));
-                    issued = true;
                 }
                 else
                     Syncing.Remove(actor);
@@ -923,6 +925,7 @@ namespace SimpleTeleportFix
                 // the actor's reserve directly.
                 list.RemoveAll(v => v == null);
                 if (!list.Contains(fresh)) list.Add(fresh);
+                WantRefill.Remove(actor);
                 if (Plugin.Verbose.Value)
                     Plugin.Log?.LogInfo(
                         $"[stfix] 备用菇 {owner.characterName}(actor={actor}) "

@@ -21,7 +21,7 @@ namespace SimpleTeleportFix
         internal const byte ReqCode = 199;    // client -> host  : "run WarpPlayer for this character"
         internal const byte PingCode = 198;   // client -> room  : "does anyone here have the relay?"
         internal const byte PongCode = 197;   // peer  -> asker  : "I do"
-        internal const byte PullCode = 195;   // mover -> target : "come to me wherever you are"
+        internal const byte PullCode = 195;   // mover -> target : "come to this point wherever you are"
         private const float HandshakeTimeout = 2f;
         private const float HandshakeCooldown = 5f;
 

@@ -101,12 +101,12 @@ namespace SimpleTeleportFix
                     // Unverified hosts (undecided/absent) take the paths below.
                     if (Plugin.UseHostRelay.Value && HostRelay.TryRequest(mover, arrival)) { message = null; return false; }
 
-                    // Host unavailable: ask a teammate who carries this mod to come to our current center.
+                    // Host unavailable: ask a teammate who carries this mod to come to the arrival point.
                     Character localHost = Character.localCharacter;
                     if (localHost != null && localHost.data != null && !localHost.data.dead && !localHost.IsGhost)
                     {
                         int mActor = mover.photonView?.OwnerActorNr ?? 0;
-                        if (HostRelay.IsModded(mActor) && HostRelay.RequestPull(mover, localHost.VirtualCenter)) { message = null; return false; }
+                        if (HostRelay.IsModded(mActor) && HostRelay.RequestPull(mover, arrival)) { message = null; return false; }
                     }
 
                     // Last resort: the fungus.

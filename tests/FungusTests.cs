@@ -17,11 +17,16 @@ namespace Tests
         private static int Reserves(Character c) => FungusReserve.CountFor(c);
         private static Vector3 Beside(Character anchor) => anchor.Center + new Vector3(1f, 0f, 0f);
 
+        /// <summary>What a teammate's own copy of the plug-in leaves for the room: a frozen fungus at the hideout, thrown by them.</summary>
+        private static void ReserveOf(Character c) =>
+            PhotonNetwork.InstantiateItemRoom(WarpFungus.PrefabName, Hideout, Quaternion.identity, true).GetComponent<Item>().lastThrownCharacter = c;
+
         [Fact]
         public void Teammate_ByReserveFungus_ThenByAFreshOneWhenNoReserveIsLeft()
         {
             Start();
             CampfireAt(Mate.Center);
+            ReserveOf(Mate);
             Run(3.1f);
             Assert.Equal(1, Reserves(Mate));
 
@@ -60,16 +65,23 @@ namespace Tests
         }
 
         [Fact]
-        public void Upkeep_AsClient_FillsByHand_ClaimsAfterANewHost_PrunesLeavers()
+        public void Upkeep_AsClient_FillsByHandOnceHandsAreFree_ClaimsOthersAndAfterANewHost_PrunesLeavers()
         {
             Start();
+            Me.refs.items.SpawnItemInHand("Rope");
             Run(3.1f);
+            Assert.Empty(Fungi());
+            Me.data.currentItem = null;
+            Run(2f);
             var reserve = Assert.Single(Fungi());
             Run(1f);
             Assert.Equal((Hideout, Me), (reserve.transform.position, reserve.lastThrownCharacter));
             Assert.Equal(1, Reserves(Me));
 
             var other = Character.Spawn("Other", 4, new Vector3(100f, 0f, 100f));
+            Run(1f);
+            Assert.Single(Fungi());
+            ReserveOf(other);
             Run(1f);
             Assert.Equal(1, Reserves(other));
             PhotonNetwork.RemovePlayer(4);
@@ -90,20 +102,23 @@ namespace Tests
         public void Upkeep_TriggerOnlyOff_PollsEveryone_OneRefillPer1_5s()
         {
             Start(config: "[Reserve]\nTriggerOnly = false\n");
+            ReserveOf(Mate);
             Run(3.1f);
-            Assert.All(new[] { Host, Me, Mate }, c => Assert.Equal(1, Reserves(c)));
+            Assert.Equal((0, 1, 1), (Reserves(Host), Reserves(Me), Reserves(Mate)));
             Run(1f);
-            Assert.All(new[] { Host, Me, Mate }, c => Assert.Equal(1, Reserves(c)));
+            Assert.Equal(1, Reserves(Me));
             Run(1f);
-            Assert.All(new[] { Host, Me, Mate }, c => Assert.Equal(2, Reserves(c)));
+            Assert.Equal(2, Reserves(Me));
             Run(3f);
-            Assert.Equal(6, Fungi().Length);
+            Assert.Equal(3, Fungi().Length);
         }
 
         [Fact]
         public void Triggers_BaselineFirstScene_ReviveWake_CampfireOncePerEntry()
         {
             Start();
+            ReserveOf(Mate);
+            ReserveOf(Host);
             Run(3.1f);
             Assert.Equal((1, 0, 0), (Reserves(Me), Reserves(Mate), Reserves(Host)));
 
@@ -113,28 +128,32 @@ namespace Tests
             Mate.data.dead = false;
             Run(1f);
             Assert.Equal(1, Reserves(Mate));
-            Mate.data.passedOut = true;
+            Host.data.passedOut = true;
             Run(2f);
-            Mate.data.passedOut = false;
+            Assert.Equal(0, Reserves(Host));
+            Host.data.passedOut = false;
             Run(1f);
-            Assert.Equal(2, Reserves(Mate));
+            Assert.Equal(1, Reserves(Host));
 
-            CampfireAt(Host.Center);
+            CampfireAt(Me.Center);
             Run(1f);
-            Assert.Equal(1, Reserves(Host));
+            Assert.Equal(2, Reserves(Me));
+            UnityEngine.Object.Destroy(Fungi().First(f => f.lastThrownCharacter == Me).gameObject);
             Run(2f);
-            Assert.Equal(1, Reserves(Host));
-            Host.transform.position = new Vector3(50f, 0f, 50f);
+            Assert.Equal(1, Reserves(Me));
+            Me.transform.position += new Vector3(50f, 0f, 50f);
             Run(1f);
-            Host.transform.position = Vector3.zero;
+            Me.transform.position -= new Vector3(50f, 0f, 50f);
             Run(1f);
-            Assert.Equal(2, Reserves(Host));
+            Assert.Equal(2, Reserves(Me));
         }
 
         [Fact]
         public void StatusRisk_WaitsRiskyDelayWithEmptyHands_GivesUpAfter5s()
         {
             Start(config: "[Reserve]\nRiskyDelay = 2.5\n");
+            ReserveOf(Mate);
+            ReserveOf(Host);
             Run(3.1f);
             Mate.refs.afflictions.statusSum = 0.95f;
             Run(3f);
@@ -179,6 +198,7 @@ namespace Tests
         {
             Start();
             CampfireAt(Mate.Center);
+            ReserveOf(Mate);
             Run(3.1f);
             Me.transform.position = Pit;
 

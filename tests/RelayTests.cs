@@ -131,17 +131,17 @@ namespace Tests
         }
 
         [Fact]
-        public void ModdedTeammate_IsPulledToUs_AndWarpsItself_NotWhenDead()
+        public void ModdedTeammate_IsPulledToTheAnchor_AndWarpsItself_NotWhenDead()
         {
             Start();
             Run(0.1f);
             PhotonNetwork.Deliver(3, HostRelay.PingCode, new object[0]);
 
-            Teleport(Mate, Me);
+            Teleport(Mate, Host);
 
             var pull = Assert.Single(Sent(HostRelay.PullCode));
             Assert.Equal(new[] { 3 }, pull.Options.TargetActors);
-            Assert.Equal(Me.VirtualCenter, (Vector3)((object[])pull.Content)[0]);
+            Assert.Equal(Beside(Host), (Vector3)((object[])pull.Content)[0]);
 
             var to = new Vector3(7f, 0f, 7f);
             PhotonNetwork.Deliver(3, HostRelay.PullCode, new object[] { to });
