@@ -238,7 +238,7 @@ namespace SimpleTeleportFix
                 // Falls back to 0 when there is no local character or view. A value of 0 disables
                 // the local-only filter below, so a first scene seen without a local character
                 // marks every player.
-                try { localActor = (int?)Character.localCharacter?.photonView?.OwnerActorNr ?? 0; }
+                try { localActor = Character.localCharacter?.photonView?.OwnerActorNr ?? 0; }
                 catch { }
 
                 int lit = 0;
@@ -530,7 +530,7 @@ namespace SimpleTeleportFix
         }
 
         /// <summary>取静态成员 Campfire.ALL_CAMPFIRES。</summary>
-        private static System.Collections.Generic.List<Campfire> FindAllCampfires()
+        private static List<Campfire> FindAllCampfires()
         {
             try
             {
@@ -538,7 +538,7 @@ namespace SimpleTeleportFix
                 // IsNearCampfire treats as having no campfires.
                 return Traverse.Create(typeof(Campfire))
                                .Field("ALL_CAMPFIRES")
-                               .GetValue<System.Collections.Generic.List<Campfire>>();
+                               .GetValue<List<Campfire>>();
             }
             catch { return null; }
         }
@@ -848,8 +848,7 @@ namespace SimpleTeleportFix
                        new object[] { mover.photonView.ViewID, 0f });
                 // Example: a landing point at height 10 with a SpawnHeight of 2 freezes the
                 // mushroom at height 12 until ReleaseRoutine lets it fall.
-                float hoverHeight = WarpFungus.SpawnHeight;
-                Vector3 spawn = landing + Vector3.up * hoverHeight;
+                Vector3 spawn = landing + Vector3.up * WarpFungus.SpawnHeight;
                 pv.RPC("SetKinematicRPC", RpcTarget.All,
                        new object[] { true, spawn, Quaternion.identity });
                 // Recorded before ReleaseRoutine starts, so that ReapAfterTimeout knows whose

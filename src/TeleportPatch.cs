@@ -66,7 +66,7 @@ namespace SimpleTeleportFix
 
                 object[] anchorArgs = new object[] { anchor, null };
                 object posRes = TryAnchorMethod.Invoke(null, anchorArgs);
-                if (posRes is not bool || !(bool)posRes)
+                if (posRes is not true)
                 {
                     message = "目标位置未知";
                     return false;
