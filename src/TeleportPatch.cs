@@ -102,11 +102,11 @@ namespace SimpleTeleportFix
                     if (Plugin.UseHostRelay.Value && HostRelay.TryRequest(mover, arrival)) { message = null; return false; }
 
                     // Host unavailable: ask a teammate who carries this mod to come to the arrival point.
-                    Character localHost = Character.localCharacter;
-                    if (localHost != null && localHost.data != null && !localHost.data.dead && !localHost.IsGhost)
+                    Character localPlayer = Character.localCharacter;
+                    if (localPlayer != null && localPlayer.data != null && !localPlayer.data.dead && !localPlayer.IsGhost)
                     {
-                        int mActor = mover.photonView?.OwnerActorNr ?? 0;
-                        if (HostRelay.IsModded(mActor) && HostRelay.RequestPull(mover, arrival)) { message = null; return false; }
+                        int moverActor = mover.photonView?.OwnerActorNr ?? 0;
+                        if (HostRelay.IsModded(moverActor) && HostRelay.RequestPull(mover, arrival)) { message = null; return false; }
                     }
 
                     // Last resort: the fungus.
