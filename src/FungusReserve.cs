@@ -1144,7 +1144,7 @@ namespace SimpleTeleportFix
             // The in-flight entry is read and removed first, so it is cleared even when the view
             // no longer exists. A missing entry leaves inFlightActor at 0, which skips the
             // return-to-pool branch.
-            yield return new WaitForSeconds(3f);
+            yield return new WaitForSeconds(ReapTimeout);
             InFlight.TryGetValue(viewId, out int inFlightActor);
             InFlight.Remove(viewId);
             var pv = PhotonNetwork.GetPhotonView(viewId);

@@ -18,7 +18,7 @@ namespace SimpleTeleportFix
     /// 并在进房 / 房主换人时发起握手，探测房主与房客是否装了本模组。
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("zalnoro.SimpleTeleport", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(HostGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInProcess("PEAK.exe")]
     public class Plugin : BaseUnityPlugin, IOnEventCallback
     {
